@@ -84,7 +84,6 @@ namespace DCCert
         public static bool ServerCallback(LdapConnection connection, X509Certificate certificate)
         {
             X509Certificate2 cert = new X509Certificate2(certificate);
-            LdapDirectoryIdentifier DC = (LdapDirectoryIdentifier)connection.Directory;
             strDCCertDate = cert.NotAfter.ToString();
             bool bRetVal = true;
             return bRetVal;

@@ -36,21 +36,21 @@ namespace System.DirectoryServices.Protocols
 
     public class LdapConnection : IDisposable
     {
+        private LdapDirectoryIdentifier objDirectory;
         private SslStream objStream;
 
         public LdapConnection(LdapDirectoryIdentifier identifier)
         {
-            Directory = identifier;
+            objDirectory = identifier;
         }
 
         public LdapSessionOptions SessionOptions { get; } = new LdapSessionOptions();
         public NetworkCredential Credential { get; set; }
         public AuthType AuthType { get; set; }
-        public LdapDirectoryIdentifier Directory { get; }
 
         public void Bind()
         {
-            string[] server = Directory.strServer.Split(':');
+            string[] server = objDirectory.strServer.Split(':');
             objStream = new SslStream(new TcpClient(server[0], int.Parse(server[1])).GetStream(), false, (_, certificate, _, _) => SessionOptions.VerifyServerCertificate(this, certificate));
             objStream.AuthenticateAsClient(server[0]);
 
