@@ -85,8 +85,7 @@ namespace DCCert
         {
             X509Certificate2 cert = new X509Certificate2(certificate);
             strDCCertDate = cert.NotAfter.ToString();
-            bool bRetVal = true;
-            return bRetVal;
+            return true;
         }
 
         public static X509Certificate ClientCallback(LdapConnection connection, byte[][] trustedCAs)
